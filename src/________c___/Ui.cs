@@ -219,7 +219,7 @@ internal static class Ui {
         return bar;
     }
 
-    public static Label Lbl(string text, Font font, Color? color, int top) {
+    public static Label Lbl(string text, Font font = null, Color? color = null, int top = 0) {
         Label l = new Label {
             Text = text, AutoSize = true, Margin = new Padding(0, Px(top), 0, 0)
         };

@@ -100,7 +100,7 @@ namespace MiveVio
         const string OldKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\MiveVio";
         static readonly string[] OurFiles = { "agent.json", "agent.json.tmp", "agent.log", "agent_status.json",
             "agent_status.json.tmp", "install.log", "install.log.1", "host.log", "host.log.1", "host.json",
-            "backup_state.json", "backup_state.json.tmp", "qf_watch.json", "qf_watch.json.tmp" };
+            "backup_state.json", "backup_state.json.tmp", "qf_watch.json", "qf_watch.json.tmp", "host.conf" };
         static readonly string[] OurDirs = { "edge", "backup" };
 
         public static bool Quit()

@@ -1,0 +1,102 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace MiveVio.Tests
+{
+    // Общее для тестов: папка программы - папка сборки тестов, заглушки - из stubs/.
+    static class Env
+    {
+        public static readonly string Stubs = FindStubs();
+
+        static string FindStubs()
+        {
+            for (var d = new DirectoryInfo(Paths.AppDir); d != null; d = d.Parent)
+                if (File.Exists(Path.Combine(d.FullName, "stubs", "python.py"))) return Path.Combine(d.FullName, "stubs");
+            throw new InvalidOperationException("нет stubs/");
+        }
+
+        public static string HostLog => File.Exists(Path.Combine(Paths.Data, "host.log")) ? File.ReadAllText(Path.Combine(Paths.Data, "host.log")) : "";
+
+        public static bool Wait(Func<bool> ok, int seconds)
+        {
+            for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; Thread.Sleep(200))
+                if (ok()) return true;
+            return ok();
+        }
+
+        /// <summary>Чистая папка данных и заглушки Python в папке программы, как раскладывает установщик.</summary>
+        public static void Fresh()
+        {
+            if (Directory.Exists(Paths.Data)) Directory.Delete(Paths.Data, true);
+            Directory.CreateDirectory(Paths.Data);
+            foreach (var n in new[] { "Lecalo Link.exe", "Mirodor MT5.exe" })
+            {
+                File.Copy(Path.Combine(Stubs, "python.py"), Paths.RoleExe(n), true);
+                Process.Start("chmod", "+x \"" + Paths.RoleExe(n) + "\"").WaitForExit();
+            }
+            string sp2 = Path.Combine(Paths.AppDir, "sp2");
+            Directory.CreateDirectory(sp2);
+            foreach (var f in Directory.GetFiles(Path.Combine(Stubs, "sp2"))) File.Copy(f, Path.Combine(sp2, Path.GetFileName(f)), true);
+        }
+
+        public static Process Start(string file, string args)
+        {
+            return Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, WorkingDirectory = Paths.AppDir });
+        }
+
+        public static T Field<T>(object o, string name) =>
+            (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+
+        public static object Call(object o, string name, params object[] args) =>
+            o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public).Invoke(o, args);
+
+        /// <summary>Отвечает «Да» на окно вопроса (MessageBox), когда оно появится.</summary>
+        public static void AnswerYes()
+        {
+            var t = new System.Windows.Forms.Timer { Interval = 200 };
+            t.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms)
+                    if (f.GetType().Name == "MessageBoxForm") { t.Stop(); f.DialogResult = DialogResult.Yes; f.Close(); return; }
+            };
+            t.Start();
+        }
+
+        static SynchronizationContext loop;
+
+        /// <summary>Выполнить в потоке окон: он один на все тесты (WinForms в Mono держится одного потока).</summary>
+        public static void Ui(Action a)
+        {
+            if (loop == null)
+            {
+                var ready = new ManualResetEvent(false);
+                var th = new Thread(() => { loop = new WindowsFormsSynchronizationContext(); ready.Set(); Application.Run(); }) { IsBackground = true };
+                th.SetApartmentState(ApartmentState.STA);
+                th.Start();
+                ready.WaitOne();
+            }
+            var done = new ManualResetEvent(false);
+            Exception err = null;
+            loop.Post(_ => { try { a(); } catch (Exception e) { err = e; } done.Set(); }, null);
+            Assert.True(done.WaitOne(60000), "поток окон занят");
+            if (err != null) throw new Exception(err.Message, err);
+        }
+
+        /// <summary>Программа в трее, как её создаёт TrayApp.Start (без мьютекса одной копии).</summary>
+        public static void Tray(Action<TrayApp> act)
+        {
+            Environment.SetEnvironmentVariable("SP2_HOST_PID", Process.GetCurrentProcess().Id.ToString());
+            Environment.SetEnvironmentVariable("SP2_MT5_EXE", Paths.RoleExe("Mirodor MT5.exe"));
+            Environment.SetEnvironmentVariable("SP2_TEST_NOBROWSER", "1");
+            TrayApp app = null;
+            Ui(() => app = (TrayApp)Activator.CreateInstance(typeof(TrayApp), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { false }, null));
+            try { act(app); }
+            finally { Ui(() => Call(app, "Exit", "(проверка)")); }
+        }
+    }
+}
