@@ -4,7 +4,8 @@
 # (один раз) и программу под Mono с заглушкой kernel32/user32.
 #   bash stubs/mirodor.sh [/open | /status | /quit | /migrate DIR [OUTFILE] | /uninstall]
 #   bash stubs/mirodor.sh --test       - собрать и прогнать тесты
-# Порт сервера и срок кода: MIRODOR_PORT (8765), MIRODOR_TTL (600 с).
+# Порт сервера и срок кода: MIRODOR_PORT (8765), MIRODOR_TTL (600 с); ключи сервер хранит
+# в app/server_keys.json.
 set -e
 root=$(cd "$(dirname "$0")/.." && pwd)
 stubs=$root/stubs
@@ -34,7 +35,7 @@ if not d.get("server"):
     json.dump(d, open(f, "w", encoding="utf-8"))
 PY
 if ! (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; then
-    setsid python3 "$stubs/server.py" "$port" "${MIRODOR_TTL:-600}" >>"$root/app/server.log" 2>&1 </dev/null &
+    setsid python3 "$stubs/server.py" "$port" "${MIRODOR_TTL:-600}" "$app/server_keys.json" >>"$app/server.log" 2>&1 </dev/null &
     sleep 1
 fi
 

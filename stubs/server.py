@@ -1,5 +1,6 @@
 # Заглушка: сервер Лекало (коды входа, подтверждение компьютера, проверка ключей).
-# Запуск: python3 server.py ПОРТ [СРОК_КОДА_В_СЕКУНДАХ]; всё хранится только в памяти.
+# Запуск: python3 server.py ПОРТ [СРОК_КОДА_В_СЕКУНДАХ [ФАЙЛ_КЛЮЧЕЙ]]; коды - только в памяти,
+# ключи - ещё и в файле ключей, если он задан (без него после перезапуска сервер ключей не знает).
 import html
 import json
 import secrets
@@ -14,6 +15,7 @@ ALPHABET = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789"
 lock = threading.Lock()
 codes = {}  # код -> {"deadline": время окончания, "login": логин или None}
 keys = {}   # ключ -> логин
+KEYS_FILE = None
 
 
 def new_code():
@@ -84,6 +86,9 @@ class Handler(BaseHTTPRequestHandler):
                 if state == "confirmed":
                     key = secrets.token_urlsafe(32)
                     keys[key] = rec["login"]
+                    if KEYS_FILE:
+                        with open(KEYS_FILE, "w", encoding="utf-8") as f:
+                            json.dump(keys, f)
                     del codes[code]
                     return self.send_json(200, {"state": "done", "login": rec["login"], "key": key})
             if state == "unknown":
@@ -131,13 +136,20 @@ class Handler(BaseHTTPRequestHandler):
 
 
 def main():
-    global TTL
+    global TTL, KEYS_FILE
     if len(sys.argv) < 2:
-        print("использование: server.py ПОРТ [СРОК_КОДА_В_СЕКУНДАХ]", file=sys.stderr)
+        print("использование: server.py ПОРТ [СРОК_КОДА_В_СЕКУНДАХ [ФАЙЛ_КЛЮЧЕЙ]]", file=sys.stderr)
         return 2
     port = int(sys.argv[1])
     if len(sys.argv) > 2:
         TTL = int(sys.argv[2])
+    if len(sys.argv) > 3:
+        KEYS_FILE = sys.argv[3]
+        try:
+            with open(KEYS_FILE, encoding="utf-8") as f:
+                keys.update(json.load(f))
+        except (OSError, ValueError):
+            pass
     srv = ThreadingHTTPServer(("127.0.0.1", port), Handler)
     srv.daemon_threads = True
     print("сервер Лекало: http://127.0.0.1:%d, срок кода %d с" % (port, TTL), file=sys.stderr, flush=True)

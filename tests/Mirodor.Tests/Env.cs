@@ -32,6 +32,9 @@ namespace MiveVio.Tests
         /// <summary>Чистая папка данных и заглушки Python в папке программы, как раскладывает установщик.</summary>
         public static void Fresh()
         {
+            Environment.SetEnvironmentVariable("SP2_HOST_PID", Process.GetCurrentProcess().Id.ToString());
+            Environment.SetEnvironmentVariable("SP2_MT5_EXE", Paths.RoleExe("Mirodor MT5.exe"));
+            Environment.SetEnvironmentVariable("SP2_TEST_NOBROWSER", "1");
             if (Directory.Exists(Paths.Data)) Directory.Delete(Paths.Data, true);
             Directory.CreateDirectory(Paths.Data);
             foreach (var n in new[] { "Lecalo Link.exe", "Mirodor MT5.exe" })
@@ -47,6 +50,33 @@ namespace MiveVio.Tests
         public static Process Start(string file, string args)
         {
             return Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, WorkingDirectory = Paths.AppDir });
+        }
+
+        /// <summary>Заглушка сервера Лекало на свободном порту; адрес - в Data\agent.json.</summary>
+        public static Process Server(int ttl, out string url)
+        {
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            url = "http://127.0.0.1:" + port;
+            File.WriteAllText(Paths.Conf, "{\"server\": \"" + url + "\"}");
+            var p = Start("python3", "\"" + Path.Combine(Stubs, "server.py") + "\" " + port + " " + ttl);
+            string u = url;
+            Assert.True(Wait(() => { try { new System.Net.WebClient().DownloadString(u + "/charts"); return true; } catch (Exception) { return false; } }, 10));
+            return p;
+        }
+
+        public static string Post(string url, string body) =>
+            new System.Net.WebClient { Encoding = System.Text.Encoding.UTF8 }.UploadString(url, body);
+
+        /// <summary>Вход, как его делает агент: код, подтверждение на сайте, ключ - в Data\agent.json.</summary>
+        public static void SignIn(string url, string login)
+        {
+            string code = Json.Str((System.Collections.Generic.Dictionary<string, object>)Json.Parse(Post(url + "/api/code", "")), "code");
+            Post(url + "/connect", "code=" + code + "&login=" + login);
+            var done = (System.Collections.Generic.Dictionary<string, object>)Json.Parse(new System.Net.WebClient().DownloadString(url + "/api/poll?code=" + code));
+            File.WriteAllText(Paths.Conf, "{\"server\": \"" + url + "\", \"login\": \"" + login + "\", \"key\": \"" + Json.Str(done, "key") + "\"}");
         }
 
         public static T Field<T>(object o, string name) =>
@@ -90,9 +120,6 @@ namespace MiveVio.Tests
         /// <summary>Программа в трее, как её создаёт TrayApp.Start (без мьютекса одной копии).</summary>
         public static void Tray(Action<TrayApp> act)
         {
-            Environment.SetEnvironmentVariable("SP2_HOST_PID", Process.GetCurrentProcess().Id.ToString());
-            Environment.SetEnvironmentVariable("SP2_MT5_EXE", Paths.RoleExe("Mirodor MT5.exe"));
-            Environment.SetEnvironmentVariable("SP2_TEST_NOBROWSER", "1");
             TrayApp app = null;
             Ui(() => app = (TrayApp)Activator.CreateInstance(typeof(TrayApp), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { false }, null));
             try { act(app); }
