@@ -52,21 +52,6 @@ namespace MiveVio.Tests
             return Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, WorkingDirectory = Paths.AppDir });
         }
 
-        /// <summary>Заглушка сервера Лекало на свободном порту; адрес - в Data\agent.json.</summary>
-        public static Process Server(int ttl, out string url)
-        {
-            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            url = "http://127.0.0.1:" + port;
-            File.WriteAllText(Paths.Conf, "{\"server\": \"" + url + "\"}");
-            var p = Start("python3", "\"" + Path.Combine(Stubs, "server.py") + "\" " + port + " " + ttl);
-            string u = url;
-            Assert.True(Wait(() => { try { new System.Net.WebClient().DownloadString(u + "/charts"); return true; } catch (Exception) { return false; } }, 10));
-            return p;
-        }
-
         public static string Post(string url, string body) =>
             new System.Net.WebClient { Encoding = System.Text.Encoding.UTF8 }.UploadString(url, body);
 
@@ -125,5 +110,26 @@ namespace MiveVio.Tests
             try { act(app); }
             finally { Ui(() => Call(app, "Exit", "(проверка)")); }
         }
+    }
+
+    /// <summary>Заглушка сервера Лекало на свободном порту; адрес - в Data\agent.json.</summary>
+    sealed class Server : IDisposable
+    {
+        readonly Process p;
+        public readonly string Url;
+
+        public Server(int ttl)
+        {
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            Url = "http://127.0.0.1:" + port;
+            File.WriteAllText(Paths.Conf, "{\"server\": \"" + Url + "\"}");
+            p = Env.Start("python3", "\"" + Path.Combine(Env.Stubs, "server.py") + "\" " + port + " " + ttl);
+            Assert.True(Env.Wait(() => { try { new System.Net.WebClient().DownloadString(Url + "/charts"); return true; } catch (Exception) { return false; } }, 10));
+        }
+
+        public void Dispose() { if (!p.HasExited) p.Kill(); }
     }
 }

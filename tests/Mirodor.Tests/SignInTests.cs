@@ -23,21 +23,19 @@ namespace MiveVio.Tests
         public void SignInEndsDoneAndStartsTheAgent()
         {
             Env.Fresh();
-            string url;
-            using (var srv = Env.Server(600, out url))
+            using (var srv = new Server(600))
             {
                 Env.Tray(app =>
                 {
                     Env.Ui(app.Login);
-                    Assert.True(Env.Wait(() => Env.HostLog.Contains("(проверка) браузер: " + url + "/connect?code="), 20));
+                    Assert.True(Env.Wait(() => Env.HostLog.Contains("(проверка) браузер: " + srv.Url + "/connect?code="), 20));
                     string code = Env.HostLog.Split(new[] { "/connect?code=" }, System.StringSplitOptions.None)[1].Substring(0, 9);
-                    Assert.Contains("Готово", Env.Post(url + "/connect", "code=" + code + "&login=ivan"));
+                    Assert.Contains("Готово", Env.Post(srv.Url + "/connect", "code=" + code + "&login=ivan"));
                     Assert.True(Env.Wait(() => (Text(app, "loginForm", "lblMsg") ?? "").StartsWith("Готово: этот компьютер подключён к учётной записи ivan."), 20));
                     Assert.True(Env.Wait(() => Env.Field<AgentProc>(app, "agent").Running, 10));
                     Assert.Equal("ivan", Conf.Login());
                     Assert.True(Conf.HasKey());
                 });
-                srv.Kill();
             }
         }
 
@@ -45,24 +43,23 @@ namespace MiveVio.Tests
         public void StatusWindowShowsWhatTheAgentWrote()
         {
             Env.Fresh();
-            string url, have = Path.Combine(Paths.Data, "EURUSD.csv"), miss = Path.Combine(Paths.Data, "GBPUSD.csv");
+            string have = Path.Combine(Paths.Data, "EURUSD.csv"), miss = Path.Combine(Paths.Data, "GBPUSD.csv");
             File.WriteAllText(have, "1");
             File.WriteAllText(Path.Combine(Paths.Data, "qf_watch.json"),
                 "[{\"symbol\": \"EURUSD\", \"path\": \"" + have + "\"}, {\"symbol\": \"GBPUSD\", \"path\": \"" + miss + "\"}]");
-            using (var srv = Env.Server(600, out url))
+            using (var srv = new Server(600))
             {
-                Env.SignIn(url, "ivan");
+                Env.SignIn(srv.Url, "ivan");
                 Env.Tray(app =>
                 {
                     Assert.True(Env.Wait(() => Env.Field<NotifyIcon>(app, "icon").Text == "Лекало: на связи, терминалов MT5: 1", 20));
                     Env.Ui(app.ShowStatus);
-                    Assert.Equal("Связь с сервером " + url.Substring(7) + ": на связи", Text(app, "statusForm", "lblServer"));
+                    Assert.Equal("Связь с сервером " + srv.Url.Substring(7) + ": на связи", Text(app, "statusForm", "lblServer"));
                     Assert.Equal("• MetaTrader 5 - Demo: на связи\r\n• MetaTrader 5 - Broker: не разрешён импорт DLL. Кнопка «Исправить» в окне графика (⚙ → «Подключения») включит его и перезапустит терминал",
                         Text(app, "statusForm", "lblTerms"));
                     Assert.StartsWith("• EURUSD - обновлён ", Text(app, "statusForm", "lblQf"));
                     Assert.Equal("• GBPUSD - ещё не обновлялся, файл не найден: " + miss, Text(app, "statusForm", "lblQfBad"));
                 });
-                srv.Kill();
             }
         }
 
@@ -70,10 +67,9 @@ namespace MiveVio.Tests
         public void DisconnectStopsTheAgentAndForgetsOnlyTheKey()
         {
             Env.Fresh();
-            string url;
-            using (var srv = Env.Server(600, out url))
+            using (var srv = new Server(600))
             {
-                Env.SignIn(url, "ivan");
+                Env.SignIn(srv.Url, "ivan");
                 Env.Tray(app =>
                 {
                     var agent = Env.Field<AgentProc>(app, "agent");
@@ -82,9 +78,8 @@ namespace MiveVio.Tests
                     Assert.False(agent.Running);
                     Assert.False(Conf.HasKey());
                     Assert.Equal("ivan", Conf.Login());
-                    Assert.Equal(url, Conf.Server());
+                    Assert.Equal(srv.Url, Conf.Server());
                 });
-                srv.Kill();
             }
         }
 
@@ -92,16 +87,14 @@ namespace MiveVio.Tests
         public void RefusedKeyExitsWith3AndAsksToSignIn()
         {
             Env.Fresh();
-            string url;
-            using (var srv = Env.Server(600, out url))
+            using (var srv = new Server(600))
             {
-                File.WriteAllText(Paths.Conf, "{\"server\": \"" + url + "\", \"login\": \"ivan\", \"key\": \"чужой\"}");
+                File.WriteAllText(Paths.Conf, "{\"server\": \"" + srv.Url + "\", \"login\": \"ivan\", \"key\": \"чужой\"}");
                 Env.Tray(app =>
                 {
                     Assert.True(Env.Wait(() => Env.HostLog.Contains("связь закрылась, код 3"), 20));
                     Assert.True(Env.Wait(() => Env.Field<NotifyIcon>(app, "icon").Text == "Лекало: нужен вход", 5));
                 });
-                srv.Kill();
             }
         }
 
@@ -109,10 +102,9 @@ namespace MiveVio.Tests
         public void StatusOfAnotherPidIsIgnored()
         {
             Env.Fresh();
-            string url;
-            using (var srv = Env.Server(600, out url))
+            using (var srv = new Server(600))
             {
-                Env.SignIn(url, "ivan");
+                Env.SignIn(srv.Url, "ivan");
                 Env.Tray(app =>
                 {
                     var agent = Env.Field<AgentProc>(app, "agent");
@@ -126,7 +118,6 @@ namespace MiveVio.Tests
                     Assert.True(Env.Wait(() => icon.Text == "Лекало: на связи, терминалов MT5: 3", 10));
                     Process.Start("kill", "-CONT " + agent.Pid).WaitForExit();
                 });
-                srv.Kill();
             }
         }
     
