@@ -261,6 +261,7 @@ internal class LoginForm : Form {
 			netMsg = "";
 			waitMsg = "";
 			if (!opened) waitMsg = "Окно не открылось: скопируйте адрес выше и откройте его в браузере.";
+			lblHead.Text = "Вход в учётную запись";
 			SetMain(null);
 			ShowPage(pWait);
 			OnTick();

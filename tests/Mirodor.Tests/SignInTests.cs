@@ -154,10 +154,13 @@ namespace MiveVio.Tests
         public void ExpiredCodeOffersANewOne()
         {
             Env.Fresh();
-            var f = Login(Code + "echo '{\"ev\": \"expired\"}'\n");
+            var f = Login(Code + "echo '{\"ev\": \"expired\"}'\nread cmd\n" + Code.Replace("600", "300"));
             Assert.True(Env.Wait(() => Lbl(f, "lblHead") == "Время на подтверждение вышло", 10));
             Assert.StartsWith("Код подключения больше не действует.", Lbl(f, "lblMsg"));
             Assert.Equal("Получить новый код", Lbl(f, "btnMain"));
+            Env.Ui(Env.Field<Button>(f, "btnMain").PerformClick); // программа входа получает «new» и даёт новый код
+            Assert.True(Env.Wait(() => Lbl(f, "lblCountdown").StartsWith("Осталось: 4:"), 10)); // новый код: 300 с
+            Assert.Equal("Вход в учётную запись", Lbl(f, "lblHead"));
             Env.Ui(f.Close);
         }
     }
