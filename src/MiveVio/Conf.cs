@@ -33,7 +33,8 @@ namespace MiveVio
         public static bool ForgetKey()
         {
             var o = Read();
-            if (o == null || !o.Remove("key")) return true;
+            if (o == null) return !File.Exists(Paths.Conf);
+            if (!o.Remove("key")) return true;
             try
             {
                 File.WriteAllText(Paths.Conf, new JavaScriptSerializer().Serialize(o), new UTF8Encoding(false));

@@ -216,6 +216,7 @@ internal class LoginForm : Form {
 		try {
 			if (!old.WaitForExit(2000)) { old.Kill(); Log.Write("вход: остановлен принудительно"); }
 		} catch (Exception) { }
+		old.Dispose();
 	}
 
 	private void OnExit(Process p) {
@@ -223,6 +224,7 @@ internal class LoginForm : Form {
 		proc = null;
 		try { p.WaitForExit(3000); } catch (Exception) { }
 		Log.Write("вход: программа входа завершилась, код " + SafeCode(p));
+		p.Dispose();
 		if (state != "done") ShowError("Не удалось начать вход: программа входа завершилась.");
 	}
 

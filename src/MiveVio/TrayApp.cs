@@ -366,7 +366,7 @@ namespace MiveVio
 
         public void SetBackground(bool on)
         {
-            HostConf.Set("bg", on ? "1" : "");
+            if (!HostConf.Set("bg", on ? "1" : "")) { Log.Write("работа в фоне: настройка не сохранилась в " + Paths.HostConf); return; }
             Log.Write("работа в фоне после закрытия окна графика: " + (on ? "включена" : "выключена"));
         }
 
@@ -501,7 +501,7 @@ namespace MiveVio
             return "";
         }
 
-        public static void Set(string k, string v)
+        public static bool Set(string k, string v)
         {
             try
             {
@@ -510,8 +510,9 @@ namespace MiveVio
                 lines.Add(k + "=" + v);
                 Directory.CreateDirectory(Paths.Data);
                 File.WriteAllLines(Paths.HostConf, lines.ToArray());
+                return true;
             }
-            catch (Exception) { }
+            catch (Exception) { return false; }
         }
     }
 }

@@ -146,7 +146,8 @@ internal static class Procs {
         while (grew) {
             grew = false;
             foreach (Native.SnapEntry e in snap)
-                if (!set.Contains(e.Pid) && set.Contains(e.Parent) && OurName(e.Exe)) {
+                if (!set.Contains(e.Pid) && set.Contains(e.Parent)
+                        && (e.Exe.StartsWith("python", StringComparison.OrdinalIgnoreCase) || OurName(e.Exe))) {
                     set.Add(e.Pid); grew = true;
                 }
         }

@@ -122,7 +122,7 @@ internal class StatusForm : Form {
             System.IO.Directory.CreateDirectory(path);
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
                 System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows),
-                    "explorer.exe"), Native.Quote(path)) { UseShellExecute = false, WorkingDirectory = Paths.AppDir });
+                    "explorer.exe"), Native.Quote(path)) { UseShellExecute = false, WorkingDirectory = Paths.AppDir }).Dispose();
         } catch (Exception ex) { Log.Write("папка копий не открылась: " + ex.Message); }
     }
 }

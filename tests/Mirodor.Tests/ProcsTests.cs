@@ -33,6 +33,26 @@ namespace MiveVio.Tests
         }
 
         [Fact]
+        public void HelpersTakeTheBundledPythonOfOurProcess()
+        {
+            string py = Path.Combine(Directory.CreateDirectory(Path.Combine(Paths.AppDir, "python")).FullName, "python.exe");
+            File.WriteAllText(py, "#!/bin/sh\nsleep 60\n");
+            string root = Path.Combine(Path.GetTempPath(), "lekalo-helpers");
+            File.WriteAllText(root, "#!/bin/sh\n\"$1\" &\nsleep 60\n");
+            Process.Start("chmod", "+x \"" + py + "\" \"" + root + "\"").WaitForExit();
+            using (var p = Env.Start(root, Native.Quote(py)))
+            {
+                Assert.True(Env.Wait(() => Procs.All().Any(o => o.Parent == p.Id && Procs.Same(o.Path, py)), 10));
+                var helpers = Procs.Helpers(p.Id, DateTime.UtcNow.AddSeconds(-10));
+                Assert.Single(helpers);
+                Assert.True(Procs.Same(Native.ImagePath(helpers[0]), py));
+                Assert.True(Native.TerminateProcess(helpers[0], 1));
+                Native.CloseHandle(helpers[0]);
+                p.Kill();
+            }
+        }
+
+        [Fact]
         public void KillLeavesAProcessStartedAtAnotherTime()
         {
             using (var p = Env.Start("sleep", "60"))
