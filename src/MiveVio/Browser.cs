@@ -162,15 +162,15 @@ internal static class Browser {
 		Native.SetForegroundWindow(found);
 		// Если Windows не дала вывести окно на передний план, временно присоединяем
 		// ввод к потоку окна, которое держит фокус, и повторяем.
-		if ((IntPtr)Native.GetForegroundWindow() != found) {
-			uint foregroundThread = Native.GetCurrentThreadId();
+		if (Native.GetForegroundWindow() != found) {
+			uint ourThread = Native.GetCurrentThreadId();
 			uint foregroundPid;
 			uint holderThread = Native.GetWindowThreadProcessId(Native.GetForegroundWindow(), out foregroundPid);
-			if (holderThread != 0 && holderThread != foregroundThread
-					&& Native.AttachThreadInput(foregroundThread, holderThread, true)) {
+			if (holderThread != 0 && holderThread != ourThread
+					&& Native.AttachThreadInput(ourThread, holderThread, true)) {
 				Native.BringWindowToTop(found);
 				Native.SetForegroundWindow(found);
-				Native.AttachThreadInput(foregroundThread, holderThread, false);
+				Native.AttachThreadInput(ourThread, holderThread, false);
 			}
 		}
 		Log.Write("окно графика уже открыто - показано");
