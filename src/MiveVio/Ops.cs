@@ -31,7 +31,7 @@ namespace MiveVio
         {
             var rd = Read(lnk);
             if (rd == null) return false;
-            string sl = dir.TrimEnd(new[] { '\\' }) + "\\";
+            string sl = dir.TrimEnd('\\') + "\\";
             return Paths.Under(rd[0], dir) || rd[1].IndexOf("sp2.agent", StringComparison.OrdinalIgnoreCase) >= 0
                 || rd[1].IndexOf(sl, StringComparison.OrdinalIgnoreCase) >= 0;
         }
@@ -166,9 +166,8 @@ namespace MiveVio
             }
             if (!string.IsNullOrEmpty(outFile))
             {
-                string nm = Links.DeskName(dir);
-                string s1 = nm.EndsWith(" Online") ? "online" : "main";
-                try { File.WriteAllText(outFile, s1, Encoding.ASCII); }
+                string kind = Links.DeskName(dir).EndsWith(" Online") ? "online" : "main";
+                try { File.WriteAllText(outFile, kind, Encoding.ASCII); }
                 catch (Exception e) { Log.Write("установка: итог не записан: " + e.Message); }
             }
             return 0;
