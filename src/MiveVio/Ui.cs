@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 namespace MiveVio {
 
-// значок «Лекало» в строке задач
+// окно состояния программы
 internal class StatusForm : Form {
 
     readonly TrayApp app;
